@@ -508,6 +508,7 @@ namespace PPPenControl
 
     public void Stop()
     {
+      btnClose.IsChecked = true; // keeps the toggle in step, so that ResumeFromOutside() resumes
       inkCanvas.IsEnabled = false;
       SetWindowExTransparent(this.myHandle);
       Console.WriteLine("Stopped");

@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 
@@ -14,6 +15,14 @@ namespace PPPenControl
         PPen_Init_Failed,
         PPSendWordMG_Init_Failed,
         PPSendWordMG_Uninit_Failed
+    }
+
+    public class PenException : Exception
+    {
+        public PenException(ErrID errID)
+            : base("PPWRCTRL error: " + errID)
+        {
+        }
     }
 
     [StructLayout(LayoutKind.Sequential)]
