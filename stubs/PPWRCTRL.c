@@ -3,7 +3,9 @@
  * which can't be had. The control is a renderer and is not rebuilt: this
  * stand-in draws nothing. Per control it counts the finished strokes
  * (LButtonDown ... LButtonUp) and the undone ones, so that undo, redo and
- * clear answer from what was drawn. Only the functions that the C# binding's
+ * clear answer from what was drawn. When a stroke ends, it hands the stroke's
+ * points to the caller's recognition callback (dwAct 0) at once: it keeps no
+ * timer for dwTimeOut. Only the functions that the C# binding's
  * methods call are exported, with its DllImport signatures (BOOL is 4 bytes).
  */
 #include <stdint.h>
@@ -11,11 +13,21 @@
 
 #ifdef _WIN32
 #define API __declspec(dllexport) __stdcall
+#define CALLBACK __stdcall
 #else
 #define API __attribute__((visibility("default")))
+#define CALLBACK
 #endif
 
 typedef int BOOL;
+
+struct point
+{
+    int x;
+    int y;
+};
+
+typedef void (CALLBACK *notify)(uint32_t dwAct, const struct point *pptList, int nLen, uint32_t dwUserData);
 
 struct control
 {
@@ -23,6 +35,10 @@ struct control
     int penDown;
     int strokes;
     int undone;
+    notify callback;
+    uint32_t userData;
+    struct point *points;
+    int count;
     struct control *next;
 };
 
@@ -39,6 +55,14 @@ static struct control *find(uint32_t id)
     return c;
 }
 
+static void addPoint(struct control *c, int x, int y)
+{
+    c->points = realloc(c->points, (c->count + 1) * sizeof *c->points);
+    c->points[c->count].x = x;
+    c->points[c->count].y = y;
+    c->count++;
+}
+
 API uint32_t WRC_Create(uint32_t dwStyle, int nLeft, int nTop, int nWidth, int nHeight, void *hParentWnd,
                         uint32_t nID, uint32_t dwWriteMode, uint32_t dwBgType, const void *cwszBmpBG, uint32_t clrBG,
                         uint32_t dwTimeOut, void *NDRCallBack, uint32_t dwUserData, void *hInstRes)
@@ -50,6 +74,8 @@ API uint32_t WRC_Create(uint32_t dwStyle, int nLeft, int nTop, int nWidth, int n
     }
     c = calloc(1, sizeof *c);
     c->id = ++lastId;
+    c->callback = (notify)NDRCallBack;
+    c->userData = dwUserData;
     c->next = controls;
     controls = c;
     return c->id;
@@ -80,11 +106,18 @@ API void WRC_LButtonDown(uint32_t dwServiceID, uint32_t nFlags, int x, int y, in
     if (c != NULL)
     {
         c->penDown = 1;
+        c->count = 0;
+        addPoint(c, x, y);
     }
 }
 
 API void WRC_MouseMove(uint32_t dwServiceID, uint32_t nFlags, int x, int y, int nPressure)
 {
+    struct control *c = find(dwServiceID);
+    if (c != NULL && c->penDown)
+    {
+        addPoint(c, x, y);
+    }
 }
 
 API void WRC_LButtonUp(uint32_t dwServiceID, uint32_t nFlags, int x, int y, int nPressure)
@@ -95,6 +128,11 @@ API void WRC_LButtonUp(uint32_t dwServiceID, uint32_t nFlags, int x, int y, int 
         c->penDown = 0;
         c->strokes++;
         c->undone = 0;
+        addPoint(c, x, y);
+        if (c->callback != NULL)
+        {
+            c->callback(0, c->points, c->count, c->userData);
+        }
     }
 }
 

@@ -232,6 +232,12 @@ namespace PPPenControl
       isLazerAndStylus = false;
     }
 
+    private void InkWindow_OnPreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+    {
+      if (isLazerAndStylus) return;
+      isPenDown = false;
+    }
+
     private void StartLazer(Point pt, int pressure)
     {
       lazerTimer.Stop();

@@ -146,6 +146,7 @@ namespace PPPenControl
 
         public PPWRCTRL(uint dwStyle, int nLeft, int nTop, int nWidth, int nHeight, IntPtr hParentWnd, uint nID, uint dwWriteMode, uint dwBgType, [MarshalAs(UnmanagedType.LPWStr)]String cwszBmpBG, uint clrBG, uint dwTimeOut, NotifyDoRecogCallBack NDRCallBack, uint dwUserData, IntPtr hInstRes)
         {
+            Noti = NDRCallBack ?? Noti1;
             serviceID = WRC_Create(dwStyle, nLeft, nTop, nWidth, nHeight, hParentWnd, nID, dwWriteMode, dwBgType, cwszBmpBG, clrBG, dwTimeOut, Noti, dwUserData, hInstRes);
 
             switch (serviceID)

@@ -30,6 +30,28 @@ namespace PPPenControl.Tests
         }
 
         [Fact]
+        public void FinishedStrokeReachesCallersCallback()
+        {
+            POINT[] points = null;
+            int len = 0;
+            uint userData = 0;
+            PPWRCTRL.NotifyDoRecogCallBack notify = (act, pptList, nLen, dwUserData) =>
+            {
+                points = pptList;
+                len = nLen;
+                userData = dwUserData;
+            };
+            var control = new PPWRCTRL(0, 0, 0, 1920, 1080, IntPtr.Zero, 101, 1, 4, string.Empty, 0xFFFFFF, 1000, notify, 7, IntPtr.Zero);
+            control.LButtonDown(0, 10, 10, 10);
+            control.MouseMove(0, 20, 30, 10);
+            control.LButtonUp(0, 20, 30, 10);
+            Assert.Equal(3, len);
+            Assert.Equal(7u, userData);
+            Assert.Equal(10, points[0].x);
+            control.Destroy();
+        }
+
+        [Fact]
         public void RefusedControlThrowsPenException()
         {
             var e = Assert.Throws<PenException>(() => CreateLazer(0, 1080));
