@@ -101,10 +101,10 @@ namespace PPPenControl
           mainDisPlay.Height,
           this.myHandle,
           101,
-          2,
-          4,
+          PPWRCTRL.WRC_WRITE_MODE_INFINITY,
+          PPWRCTRL.WRC_BG_BY_LAYERED_TRANSPARENT,
           string.Empty,
-          RGB(MAX_PRESSURE, MAX_PRESSURE, MAX_PRESSURE),
+          RGB(System.Windows.Media.Colors.White),
           1000,
           null,
           0,
@@ -122,10 +122,10 @@ namespace PPPenControl
 
       penType = PPWRCTRL.PPPenType.NORMAL;
 
-      penStyleLazerEraser = new PPWRCTRL.PEN_STYLE(3, 0, 0, RGB(System.Windows.Media.Colors.White), 0, false, MAX_PRESSURE, 0, "");
+      penStyleLazerEraser = new PPWRCTRL.PEN_STYLE(3, 0, 0, RGB(System.Windows.Media.Colors.White), 0, false, byte.MaxValue, 0, "");
 
       // set display max size, 设置最大绘图面积
-      ppInkLazer?.Show(4);
+      ppInkLazer?.Show(PPWRCTRL.SW_SHOWNOACTIVATE);
 
       highlighterDA = new DrawingAttributes();
       highlighterDA.Color = Colors.Black;
@@ -481,7 +481,7 @@ namespace PPPenControl
 
     public static uint RGB(System.Windows.Media.Color color)
     {
-      return (uint)((byte)color.R | (byte)color.G << 8 | (byte)color.B << 16);
+      return (uint)(color.R | color.G << 8 | color.B << 16);
     }
 
     private int GetCurrentPressure()
