@@ -142,12 +142,12 @@ namespace PPPenControl
         }
 
         private readonly uint serviceID = 0;
-        private readonly NotifyDoRecogCallBack Noti = Noti1;
+        private readonly NotifyDoRecogCallBack notifyDoRecog = IgnoreDoRecog;
 
         public PPWRCTRL(uint dwStyle, int nLeft, int nTop, int nWidth, int nHeight, IntPtr hParentWnd, uint nID, uint dwWriteMode, uint dwBgType, [MarshalAs(UnmanagedType.LPWStr)]String cwszBmpBG, uint clrBG, uint dwTimeOut, NotifyDoRecogCallBack NDRCallBack, uint dwUserData, IntPtr hInstRes)
         {
-            Noti = NDRCallBack ?? Noti1;
-            serviceID = WRC_Create(dwStyle, nLeft, nTop, nWidth, nHeight, hParentWnd, nID, dwWriteMode, dwBgType, cwszBmpBG, clrBG, dwTimeOut, Noti, dwUserData, hInstRes);
+            notifyDoRecog = NDRCallBack ?? IgnoreDoRecog;
+            serviceID = WRC_Create(dwStyle, nLeft, nTop, nWidth, nHeight, hParentWnd, nID, dwWriteMode, dwBgType, cwszBmpBG, clrBG, dwTimeOut, notifyDoRecog, dwUserData, hInstRes);
 
             switch (serviceID)
             {
@@ -205,7 +205,7 @@ namespace PPPenControl
             try
             {
                 if (penType == PPPenType.WRITING_BRUSH_BY_SPEED) penType = PPPenType.WRITING_BRUSH_BY_PRESSURE;
-                bool ret = WRC_SetPen(serviceID, penType, ref ps);
+                WRC_SetPen(serviceID, penType, ref ps);
             }
             catch (Exception e)
             {
@@ -231,7 +231,7 @@ namespace PPPenControl
         {
             WRC_LButtonUp(serviceID, nFlags, x, y, pressure);
         }
-        private static void Noti1(uint dwAct, POINT[] pptList, int nLen, uint dwUserData)
+        private static void IgnoreDoRecog(uint dwAct, POINT[] pptList, int nLen, uint dwUserData)
         {
         }
     }
