@@ -51,12 +51,12 @@ namespace PPPenControl
     /// </summary>
     private const int MAX_PRESSURE = 255;
 
-    private DrawingAttributes highlighterDA;
+    private DrawingAttributes inkAttributes;
 
     private readonly Stack<List<StrokeCollection>> addStack = new Stack<List<StrokeCollection>>();
     private readonly Stack<List<StrokeCollection>> removeStack = new Stack<List<StrokeCollection>>();
 
-    private bool useHighlighter = false;
+    private bool useInk = false;
     private bool strokeHandle = true;
     private bool isLazerAndStylus = false; // Lazer and Stylus detected at the same time
 
@@ -127,16 +127,16 @@ namespace PPPenControl
       // set display max size, 设置最大绘图面积
       ppInkLazer?.Show(PPWRCTRL.SW_SHOWNOACTIVATE);
 
-      highlighterDA = new DrawingAttributes();
-      highlighterDA.Color = Colors.Black;
-      highlighterDA.IsHighlighter = false;
-      highlighterDA.IgnorePressure = false;
-      highlighterDA.FitToCurve = true;
-      highlighterDA.StylusTip = StylusTip.Rectangle;
-      highlighterDA.Width = 5;
-      highlighterDA.Height = 5;
+      inkAttributes = new DrawingAttributes();
+      inkAttributes.Color = Colors.Black;
+      inkAttributes.IsHighlighter = false;
+      inkAttributes.IgnorePressure = false;
+      inkAttributes.FitToCurve = true;
+      inkAttributes.StylusTip = StylusTip.Rectangle;
+      inkAttributes.Width = 5;
+      inkAttributes.Height = 5;
 
-      inkCanvas.DefaultDrawingAttributes = highlighterDA;
+      inkCanvas.DefaultDrawingAttributes = inkAttributes;
       inkCanvas.IsEnabled = true;
       inkCanvas.EditingMode = InkCanvasEditingMode.None;
       inkCanvas.EraserShape = new RectangleStylusShape(5, 10);
@@ -334,7 +334,7 @@ namespace PPPenControl
 
     private void InkCanvas_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-      if (useHighlighter)
+      if (useInk)
       {
         addStack.Push(new List<StrokeCollection>());
         removeStack.Push(new List<StrokeCollection>());
@@ -343,12 +343,12 @@ namespace PPPenControl
 
     private void ColorPalette_OnColorChanged(object sender, ColorChangedArgs e)
     {
-      highlighterDA.Color = e.NewColor.Color;
+      inkAttributes.Color = e.NewColor.Color;
     }
 
     private void PenType_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-      useHighlighter = true;
+      useInk = true;
       SetInkModes();
       SetInkSize();
     }
@@ -362,24 +362,24 @@ namespace PPPenControl
     {
       if (PenType.SelectedIndex < 0) return;
       if (PenWidth.SelectedIndex < 0) return;
-      highlighterDA.Height = (PenWidth.SelectedIndex + 1) * 5;
+      inkAttributes.Height = (PenWidth.SelectedIndex + 1) * 5;
       if (PenType.SelectedIndex == 1 || PenType.SelectedIndex == 4)
       {
-        highlighterDA.Width = highlighterDA.Height / 2;
+        inkAttributes.Width = inkAttributes.Height / 2;
       }
       else
       {
-        highlighterDA.Width = highlighterDA.Height;
+        inkAttributes.Width = inkAttributes.Height;
         inkCanvas.EraserShape = new RectangleStylusShape((PenWidth.SelectedIndex + 1) * 10, (PenWidth.SelectedIndex + 1) * 10);
       }
     }
 
     private void SetInkModes()
     {
-      highlighterDA.IsHighlighter = false;
-      highlighterDA.Width = highlighterDA.Height;
-      highlighterDA.StylusTipTransform = new Matrix(1, 0, 0, 1, 0, 0);
-      highlighterDA.IgnorePressure = true;
+      inkAttributes.IsHighlighter = false;
+      inkAttributes.Width = inkAttributes.Height;
+      inkAttributes.StylusTipTransform = new Matrix(1, 0, 0, 1, 0, 0);
+      inkAttributes.IgnorePressure = true;
 
       inkCanvas.DisableChalk();
       inkCanvas.UseWinTabPressure = false;
@@ -387,33 +387,33 @@ namespace PPPenControl
 
       if (PenType.SelectedIndex == 0) // 钢笔
       {
-        highlighterDA.StylusTip = StylusTip.Ellipse;
+        inkAttributes.StylusTip = StylusTip.Ellipse;
       }
       if (PenType.SelectedIndex == 1) // 斜尖笔
       {
-        highlighterDA.StylusTip = StylusTip.Rectangle; // 斜笔头
-        highlighterDA.Width = highlighterDA.Height / 2;
-        highlighterDA.StylusTipTransform = new Matrix(1, 1.1, -0.1, 1, 0, 0);
+        inkAttributes.StylusTip = StylusTip.Rectangle; // 斜笔头
+        inkAttributes.Width = inkAttributes.Height / 2;
+        inkAttributes.StylusTipTransform = new Matrix(1, 1.1, -0.1, 1, 0, 0);
       }
       if (PenType.SelectedIndex == 2) // 压感笔
       {
-        highlighterDA.StylusTip = StylusTip.Ellipse; // 圆笔头
-        highlighterDA.IgnorePressure = false;
+        inkAttributes.StylusTip = StylusTip.Ellipse; // 圆笔头
+        inkAttributes.IgnorePressure = false;
         inkCanvas.UseWinTabPressure = true;
       }
       if (PenType.SelectedIndex == 3) // 粉笔
       {
-        highlighterDA.StylusTip = StylusTip.Rectangle; // 斜笔头
+        inkAttributes.StylusTip = StylusTip.Rectangle; // 斜笔头
         inkCanvas.EnableChalk();
       }
       else if (PenType.SelectedIndex == 4) // 荧光笔
       {
-        highlighterDA.StylusTip = StylusTip.Rectangle; // 斜笔头
-        highlighterDA.IsHighlighter = true;
+        inkAttributes.StylusTip = StylusTip.Rectangle; // 斜笔头
+        inkAttributes.IsHighlighter = true;
       }
       else if (PenType.SelectedIndex == 5) // 白板笔
       {
-        highlighterDA.StylusTip = StylusTip.Rectangle; // 斜笔头
+        inkAttributes.StylusTip = StylusTip.Rectangle; // 斜笔头
         inkCanvas.EditingMode = InkCanvasEditingMode.EraseByStroke;
       }
       Console.WriteLine("EditingMode=" + inkCanvas.EditingMode.ToString());
@@ -445,13 +445,13 @@ namespace PPPenControl
 
     private void Undo()
     {
-      if (useHighlighter)
+      if (useInk)
       {
-        UndoHightlight();
+        UndoInk();
       }
     }
 
-    private void UndoHightlight()
+    private void UndoInk()
     {
       strokeHandle = false;
       if (removeStack.Count > 0)
@@ -544,7 +544,7 @@ namespace PPPenControl
     private void BtnLazer_OnChecked(object sender, RoutedEventArgs e)
     {
       isLazer = true;
-      useHighlighter = false;
+      useInk = false;
       lastModeBeforeLazer = inkCanvas.EditingMode;
       inkCanvas.EditingMode = InkCanvasEditingMode.None;
     }
@@ -552,7 +552,7 @@ namespace PPPenControl
     private void BtnLazer_OnUnchecked(object sender, RoutedEventArgs e)
     {
       isLazer = false;
-      useHighlighter = true;
+      useInk = true;
       inkCanvas.EditingMode = lastModeBeforeLazer;
     }
 
