@@ -89,7 +89,7 @@ namespace PPPenControl
 
     private void InkWindow_OnLoaded(object sender, RoutedEventArgs e)
     {
-      Rectangle mainDisPlay = Screen.PrimaryScreen.WorkingArea;
+      Rectangle mainDisplay = Screen.PrimaryScreen.WorkingArea;
 
       try
       {
@@ -97,8 +97,8 @@ namespace PPPenControl
           0,
           0,
           0,
-          mainDisPlay.Width,
-          mainDisPlay.Height,
+          mainDisplay.Width,
+          mainDisplay.Height,
           this.myHandle,
           101,
           PPWRCTRL.WRC_WRITE_MODE_INFINITY,
