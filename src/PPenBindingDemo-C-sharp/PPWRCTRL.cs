@@ -142,7 +142,7 @@ namespace PPPenControl
         }
 
         private readonly uint serviceID = 0;
-        private readonly NotifyDoRecogCallBack notifyDoRecog = IgnoreDoRecog;
+        private readonly NotifyDoRecogCallBack notifyDoRecog;
 
         public PPWRCTRL(uint dwStyle, int nLeft, int nTop, int nWidth, int nHeight, IntPtr hParentWnd, uint nID, uint dwWriteMode, uint dwBgType, [MarshalAs(UnmanagedType.LPWStr)]String cwszBmpBG, uint clrBG, uint dwTimeOut, NotifyDoRecogCallBack NDRCallBack, uint dwUserData, IntPtr hInstRes)
         {
